@@ -1,0 +1,66 @@
+using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+
+namespace Plugins.AutoDeskInventor
+{
+    /// <summary>
+    /// Documents are never cached, so the active document is fetched fresh on each query instead of
+    /// being reused.
+    /// </summary>
+    [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.Never)]
+    public class InventorRetriever : ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking.DocumentRetreiverBase
+    {
+        /// <summary>
+        /// The COM busy result, returned when the application is too busy to take the call.
+        /// </summary>
+        private const uint RpcServerCallRetryLater = 2147549450u;
+
+        /// <summary>
+        /// Process names are compared ignoring case, so any casing of "Inventor" matches.
+        /// </summary>
+        protected override bool CheckForProcess(ApplicationInfo application) => String.Equals(application.ProcessName, "Inventor", StringComparison.CurrentCultureIgnoreCase);
+
+        private readonly Dictionary<string, DocumentInfo> cachedDocumentNames = new Dictionary<string, DocumentInfo>();
+
+        private DocumentInfo GetAutodeskInventorDocumentInfo()
+        {
+            object inventorInstance = null;
+            DocumentInfo documentInfo = null;
+
+            try
+            {
+                inventorInstance = Finkit.ManicTime.Common.Win32.COM.MarshalEx.GetActiveObject("Inventor.Application");
+                // Late-bound reflection lets the plugin read properties without referencing the
+                // application's type library.
+                dynamic inventorApplication = inventorInstance.GetType().InvokeMember("ActiveDocument", System.Reflection.BindingFlags.GetProperty, null, inventorInstance, null);
+                dynamic inventorApplicationFullName = inventorApplication.GetType().InvokeMember("FullName", System.Reflection.BindingFlags.GetProperty, null, inventorApplication, null);
+                // A null or empty path, such as an unsaved document, reports no document at all.
+                if (string.IsNullOrEmpty(inventorApplicationFullName))
+                {
+                    documentInfo = null;
+                    return documentInfo;
+                }
+
+                documentInfo = new DocumentInfo
+                {
+                    DocumentGroupName = Path.GetFileName(inventorApplicationFullName),
+                    DocumentName = inventorApplicationFullName,
+                    DocumentType = "Inventor Application File"
+                };
+                return documentInfo;
+            }
+            finally
+            {
+                // GetActiveObject may throw before assignment, so release only a reference
+                // actually obtained.
+                if (inventorInstance != null)
+                {
+                    Marshal.ReleaseComObject(inventorInstance);
+                }
+            }
+        }
+    }
+}
