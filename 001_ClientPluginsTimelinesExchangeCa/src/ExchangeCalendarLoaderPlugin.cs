@@ -2,7 +2,6 @@ using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views;
-using Finkit.ManicTime.Client.Views.Timelines.Wizards;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;

@@ -1,4 +1,4 @@
-using Oblatix.ManicTime.Shared.Logging;
+using Finkit.ManicTime.Shared.Logging;
 using Microsoft.Identity.Client;
 using System;
 using System.Linq;

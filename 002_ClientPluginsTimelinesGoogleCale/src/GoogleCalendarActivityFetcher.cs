@@ -4,7 +4,6 @@ using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Shared.Activities;
 using Finkit.ManicTime.Shared.AppSettings;
 using Finkit.ManicTime.Shared.DayStartShift;
 using Google.Apis.Calendar.v3;

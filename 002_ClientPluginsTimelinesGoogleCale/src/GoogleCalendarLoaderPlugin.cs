@@ -5,7 +5,6 @@ using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
-using Finkit.ManicTime.Serialization;
 using Finkit.ManicTime.Shared.ObjectBuilding;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
