@@ -25,6 +25,24 @@ namespace Plugins.AutoDeskInventor
 
         private readonly Dictionary<string, DocumentInfo> cachedDocumentNames = new Dictionary<string, DocumentInfo>();
 
+        /// <summary>
+        /// Asks the program for its active document; while the program is too busy to answer, the
+        /// document this window gave last time is reported again.
+        /// </summary>
+        protected override DocumentInfo GetDocumentInfo(ApplicationInfo application)
+        {
+            try
+            {
+                var documentInfo = GetAutodeskInventorDocumentInfo();
+                cachedDocumentNames[application.WindowTitle] = documentInfo;
+                return documentInfo;
+            }
+            catch (COMException exception) when ((uint)exception.ErrorCode == RpcServerCallRetryLater)
+            {
+                return cachedDocumentNames.TryGetValue(application.WindowTitle, out var cached) ? cached : null;
+            }
+        }
+
         private DocumentInfo GetAutodeskInventorDocumentInfo()
         {
             object inventorInstance = null;

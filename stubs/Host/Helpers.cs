@@ -108,11 +108,14 @@ namespace Finkit.ManicTime.Common.Win32.COM
         private const int MkEUnavailable = unchecked((int)0x800401E3);
 
         /// <summary>
-        /// The running instance of a COM program. There is no COM here, so this always fails as
-        /// it does when the program is not running.
+        /// Stands for the system's table of running programs. There is no COM here, so by default
+        /// every program counts as not running; the host may plug in another answer.
         /// </summary>
-        public static object GetActiveObject(string progId)
-            => throw new COMException($"Operation unavailable: {progId} is not running.", MkEUnavailable);
+        public static Func<string, object> RunningObjectTable { get; set; }
+            = progId => throw new COMException($"Operation unavailable: {progId} is not running.", MkEUnavailable);
+
+        /// <summary>The running instance of a COM program.</summary>
+        public static object GetActiveObject(string progId) => RunningObjectTable(progId);
     }
 
     public static class ReflectionDynamicWrapperExtension
