@@ -68,7 +68,7 @@ namespace Example
                 catch (FileNotFoundException) { continue; }
                 Directory.CreateDirectory(AssemblyDir(name));
                 Builder.RegisterInstance(new PluginContext(new PluginSpec(name), AssemblyDir(name), ContentDir(name)));
-                foreach (var type in assembly.GetTypes().Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
+                foreach (var type in LoadableTypes(assembly).Where(t => t.GetCustomAttribute<PluginAttribute>() != null))
                 {
                     var before = Registrations();
                     var plugin = Builder.Build(type);
@@ -76,6 +76,13 @@ namespace Example
                 }
             }
             return this;
+        }
+
+        /// <summary>The assembly's types that load here: those that derive from WPF types do not.</summary>
+        private static IEnumerable<Type> LoadableTypes(Assembly assembly)
+        {
+            try { return assembly.GetTypes(); }
+            catch (ReflectionTypeLoadException exception) { return exception.Types.Where(t => t != null); }
         }
 
         private HashSet<string> Registrations()
@@ -88,7 +95,8 @@ namespace Example
             all.UnionWith(Registry.DayViewLoaders.Select(e => $"day-view loader {e.Key}: {e.Value.GetType().Name}"));
             all.UnionWith(Registry.ActivityFetchers.Select(e => $"activity fetcher {e.Key}: {e.Value.GetType().Name}"));
             all.UnionWith(Registry.AddTimelineViewModelFactories.Keys.Select(k => "add-timeline wizard " + k));
-            all.UnionWith(Builder.RegisteredTypes.SelectMany(RegisteredOf).Select(s => "service " + s));
+            all.UnionWith(Builder.RegisteredTypes.Where(t => t.GetCustomAttribute<PluginAttribute>() == null)
+                .SelectMany(RegisteredOf).Select(s => "service " + s));
             return all;
         }
 

@@ -41,11 +41,11 @@ namespace ClientPlugins.Timelines.GoogleCalendar
                     group.DisplayName = a.Title;
                     group.DisplayKey = group.DisplayName;
 
-                    // All-day events are dropped here, and an event must start after the shifted
-                    // start of from's day and end before the shifted start of to's day, so the
-                    // IsAllDay branch below is never taken.
+                    // An all-day event is kept when its dates cover from's day; a timed event must
+                    // start after the shifted start of from's day and end before the shifted start
+                    // of to's day.
                     return a.CalendarEvents
-                        .Where(a => !a.IsAllDay && DateTimeHelper.FromUnshiftedDateTime(a.StartTime) > from.AsStartDate(dayStartShift) && DateTimeHelper.FromUnshiftedDateTime(a.EndTime) < to.AsStartDate(dayStartShift))
+                        .Where(a => a.IsAllDay ? a.StartTime <= from.AsStartDate(dayStartShift) && a.EndTime >= to.AsStartDate(dayStartShift) : DateTimeHelper.FromUnshiftedDateTime(a.StartTime) > from.AsStartDate(dayStartShift) && DateTimeHelper.FromUnshiftedDateTime(a.EndTime) < to.AsStartDate(dayStartShift))
                         .Select(a =>
                         {
                             var activity = createActivity();

@@ -1,6 +1,3 @@
-using ClientPlugins.Timelines.GoogleCalendar.Extensions;
-using ClientPlugins.Timelines.GoogleCalendar.Properties;
-using ClientPlugins.Timelines.GoogleCalendar.Timelines;
 using Finkit.ManicTime.Client.Main.Views;
 using Finkit.ManicTime.Client.Views;
 using Finkit.ManicTime.Common;
@@ -261,9 +258,9 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // wizard on this page with no message.
                 if (googleCalendarCredentials == null)
                     return false;
-                googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarTimeline.TimelineTypeName, GoogleCalendarTimeline.TimelineTypeName);
+                googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarLoaderPlugin.TimelineTypeName, GoogleCalendarLoaderPlugin.TimelineTypeName);
                 googleCalendarTimeline.SourceAddress = "";
-                googleCalendarTimeline.SourceTypeName = GoogleCalendarTimeline.TimelineTypeName;
+                googleCalendarTimeline.SourceTypeName = GoogleCalendarLoaderPlugin.TimelineTypeName;
                 googleCalendarTimeline.TimelineKey = clientId;
             }
             else
