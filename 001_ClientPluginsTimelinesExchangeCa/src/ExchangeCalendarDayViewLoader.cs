@@ -48,8 +48,9 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
           var mguid = new Finkit.ManicTime.Shared.Helpers.TimestampGeneratorHelper();
 
           // Only the first timeline is queried; with an empty dictionary First throws and the
-          // catch reports the error. Local times are converted to local dates for the range.
-          List<MyAppoinment> appoinments = this.office365CalenderService.GetAppoinments(timelinesWithTimestamps.Keys.ToList<Timeline>().First<Timeline>(), Finkit.ManicTime.Shared.Extensions.DateTimeExtensions.ToLocalDate(fromLocalTime), Finkit.ManicTime.Shared.Extensions.DateTimeExtensions.ToLocalDate(toLocalTime));
+          // catch reports the error. Local times are converted to local dates for the range; the
+          // last day is the one before toLocalTime, which is the start of the next day.
+          List<MyAppoinment> appoinments = this.office365CalenderService.GetAppoinments(timelinesWithTimestamps.Keys.ToList<Timeline>().First<Timeline>(), Finkit.ManicTime.Shared.Extensions.DateTimeExtensions.ToLocalDate(fromLocalTime), Finkit.ManicTime.Shared.Extensions.DateTimeExtensions.ToLocalDate(toLocalTime) - 1);
 
           List<Activity> totalAppoints = new List<Activity>();
           foreach (var current in appoinments)

@@ -47,8 +47,8 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         }
 
         /// <summary>
-        /// Keeps only all-day items and items starting exactly at the shifted day start; any item
-        /// whose start differs from that instant by even a second is skipped.
+        /// Keeps all-day items and items starting at or after the shifted day start; an item that
+        /// started on an earlier day is left to that day.
         /// </summary>
         private static Activity[] ConvertCalendarItemsToActivitiesBasedOnStartTime(Func<Activity> getNewActivity, Func<Group> getNewGroup, Office365CalendarItem[] calendarItems, DateTime from, DateTime to, TimeSpan dayStartShift)
         {
@@ -67,7 +67,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 // Compares start.dateTime as given against the shifted day start, without the
                 // local-time conversion used for clipping below.
-                if (!calendarItem.isAllDay && from.GetShiftedTime(dayStartShift) != calendarItem.start.dateTime)
+                if (!calendarItem.isAllDay && from.GetShiftedTime(dayStartShift) > calendarItem.start.dateTime)
                 {
                     continue;
                 }
@@ -122,7 +122,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 var calendarItem = calendarItems[index];
 
-                if (!calendarItem.IsAllDayEvent && from.GetShiftedTime(dayStartShift) != calendarItem.Start.ToLocalTime())
+                if (!calendarItem.IsAllDayEvent && from.GetShiftedTime(dayStartShift) > calendarItem.Start.ToLocalTime())
                 {
                     continue;
                 }

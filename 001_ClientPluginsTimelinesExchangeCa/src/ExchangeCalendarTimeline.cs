@@ -11,6 +11,11 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     /// </summary>
     public class ExchangeCalendarTimeline : Timeline
     {
+        /// <summary>
+        /// Names this plugin in the activity classes of the activities it loads.
+        /// </summary>
+        public const string UniqueTimelinePluginId = ExchangeCalendarLoaderPluginConstants.TimelineTypeName;
+
         public int Color
         {
             get => GetPropertyValueOrDefault<int>(ExchangeCalendarTimelineProperty.Color);

@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -6,6 +7,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Finkit.ManicTime.Client.Timelines.Messaging;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.DayStartShift;
 using Finkit.ManicTime.Shared.Json;
 using Finkit.ManicTime.Shared.Helpers;
 using Newtonsoft.Json;
@@ -52,12 +54,15 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
             httpClient.DefaultRequestHeaders.Authorization = authenticationHeaderValue;
 
+            // The service's address is a setting (GRAPH_ADDRESS), the real one unless it is set.
+            var address = Environment.GetEnvironmentVariable("GRAPH_ADDRESS") ?? "https://graph.microsoft.com/v1.0/";
+
             // The range is formatted without a time zone offset, and at most 1000 events come back
             // from this single request.
             var response = await httpClient.GetAsync(
-                $"https://graph.microsoft.com/v1.0/me/calendarview?startdatetime={from:yyyy-MM-ddTHH:mm:ss}&enddatetime={to:yyyy-MM-ddTHH:mm:ss}" +
+                $"{address}me/calendarview?startdatetime={from:yyyy-MM-ddTHH:mm:ss}&enddatetime={to:yyyy-MM-ddTHH:mm:ss}" +
                 "&$top=1000" +
-                "&$select=subject,start,end,isAllDay,isCancelled,body,sensitivity,iCalUId,type").ConfigureAwait(false);
+                "&$select=subject,start,end,isAllDay,isCancelled,body,sensitivity,iCalUId,type,location,categories,showAs").ConfigureAwait(false);
 
             var str = await response.Content.ReadAsStringAsync().ConfigureAwait(false);
 
@@ -71,6 +76,32 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             return JsonConvert.DeserializeObject<Office365CalendarItem[]>(
                 JToken.Parse(str)["value"].ToString(),
                 JsonSettings.Default);
+        }
+
+        /// <summary>
+        /// The calendar items of the days startDate to endDate (day numbers, both included) with
+        /// the timeline's stored token.
+        /// </summary>
+        public List<MyAppoinment> GetAppoinments(Timeline timeline, int startDate, int endDate)
+        {
+            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
+            globCredentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
+
+            var calendarItems = GetCalendarItems(
+                startDate.AsStartDateTime(TimeSpan.Zero),
+                (endDate + 1).AsStartDateTime(TimeSpan.Zero),
+                exchangeCalendarTimeline).GetAwaiter().GetResult();
+
+            // The service writes the free/busy state in lower case ("busy"); the callers compare
+            // with the capitalised form ("Busy").
+            return calendarItems.Select(item => new MyAppoinment
+            {
+                Name = item.subject,
+                StartTime = item.start.dateTime,
+                EndTime = item.end.dateTime,
+                AllDayEvent = item.isAllDay,
+                FreeBusyStatus = char.ToUpperInvariant(item.showAs[0]) + item.showAs.Substring(1)
+            }).ToList();
         }
 
         private async Task EnsureTokenIsActive(

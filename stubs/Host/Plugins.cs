@@ -69,8 +69,10 @@ namespace Finkit.ManicTime.Shared.ObjectBuilding
 
     /// <summary>
     /// Builds classes through their widest public constructor, each parameter taken from the
-    /// registered instances or built the same way. One instance per type: whatever is built is
-    /// kept, so a later Build, GetInstance or RegisterInstance of that type meets the same object.
+    /// registered instances or built the same way; a constructor that asks for plain values
+    /// (numbers, strings, arrays) that are not registered comes after those that do not. One
+    /// instance per type: whatever is built is kept, so a later Build, GetInstance or
+    /// RegisterInstance of that type meets the same object.
     /// A type registered more than once resolves to its last instance; the host reads all of them.
     /// </summary>
     public class ObjectBuilder : IObjectBuilder, IServiceLocator, Finkit.ManicTime.Shared.Plugins.IServiceRegistry
@@ -117,6 +119,10 @@ namespace Finkit.ManicTime.Shared.ObjectBuilding
             }
         }
 
+        /// <summary>A parameter type the builder can supply: registered, or a class that is not a plain value.</summary>
+        private bool IsService(Type type)
+            => _instances.ContainsKey(type) || (type.IsClass && type != typeof(string) && !type.IsArray);
+
         public object Build(Type type)
         {
             lock (_lock)
@@ -126,7 +132,8 @@ namespace Finkit.ManicTime.Shared.ObjectBuilding
                 if (type.IsInterface || type.IsAbstract)
                     throw new InvalidOperationException($"Nothing is registered for {type.FullName}.");
                 var constructor = type.GetConstructors(BindingFlags.Public | BindingFlags.Instance)
-                    .OrderByDescending(c => c.GetParameters().Length)
+                    .OrderByDescending(c => c.GetParameters().All(p => IsService(p.ParameterType)))
+                    .ThenByDescending(c => c.GetParameters().Length)
                     .FirstOrDefault() ?? throw new InvalidOperationException($"{type.FullName} has no public constructor.");
                 var instance = constructor.Invoke(constructor.GetParameters().Select(p => Build(p.ParameterType)).ToArray());
                 Register(type, instance);
