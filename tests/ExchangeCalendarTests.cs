@@ -78,16 +78,9 @@ namespace Tests
             return timeline;
         }
 
-        /// <summary>
-        /// The importer reads the token from the shared credentials, which hold the timeline's
-        /// token once the day view, search or wizard has used it.
-        /// </summary>
         private Activity[] Import(ExchangeCalendarTimeline timeline, DateTime from, DateTime to)
-        {
-            _host.Builder.Build<Office365Credentials>().SetGlobalCredentialsFromTimelineOptions(timeline);
-            return ExchangeCalendarImporter.GetEvents(timeline, () => _host.Registry.Create<Group>(timeline), () => _host.Registry.Create<Activity>(timeline),
+            => ExchangeCalendarImporter.GetEvents(timeline, () => _host.Registry.Create<Group>(timeline), () => _host.Registry.Create<Activity>(timeline),
                 from, to, _host.Builder.Build<Office365CalendarService>(), password => password, TimeSpan.Zero);
-        }
 
         [Fact]
         public void DayViewShowsTheDaysAppointments()

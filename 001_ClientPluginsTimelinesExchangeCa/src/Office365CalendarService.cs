@@ -36,6 +36,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             DateTime to,
             ExchangeCalendarTimeline timeline = null)
         {
+            // A timeline's read uses the token stored on it.
+            if (timeline != null)
+                globCredentials.SetGlobalCredentialsFromTimelineOptions(timeline);
+
             await EnsureTokenIsActive(timeline).ConfigureAwait(false);
 
             var authenticationHeaderValue = new AuthenticationHeaderValue(
@@ -84,13 +88,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
         /// </summary>
         public List<MyAppoinment> GetAppoinments(Timeline timeline, int startDate, int endDate)
         {
-            var exchangeCalendarTimeline = (ExchangeCalendarTimeline)timeline;
-            globCredentials.SetGlobalCredentialsFromTimelineOptions(exchangeCalendarTimeline);
-
             var calendarItems = GetCalendarItems(
                 startDate.AsStartDateTime(TimeSpan.Zero),
                 (endDate + 1).AsStartDateTime(TimeSpan.Zero),
-                exchangeCalendarTimeline).GetAwaiter().GetResult();
+                (ExchangeCalendarTimeline)timeline).GetAwaiter().GetResult();
 
             // The service writes the free/busy state in lower case ("busy"); the callers compare
             // with the capitalised form ("Busy").

@@ -71,8 +71,8 @@ namespace Finkit.ManicTime.Shared.ObjectBuilding
     /// Builds classes through their widest public constructor, each parameter taken from the
     /// registered instances or built the same way; a constructor that asks for plain values
     /// (numbers, strings, arrays) that are not registered comes after those that do not. One
-    /// instance per type: whatever is built is kept, so a later Build, GetInstance or
-    /// RegisterInstance of that type meets the same object.
+    /// instance per type: whatever is built is kept, so a later Build or RegisterInstance of that
+    /// type meets the same object. GetInstance of a type not registered builds a new one each time.
     /// A type registered more than once resolves to its last instance; the host reads all of them.
     /// </summary>
     public class ObjectBuilder : IObjectBuilder, IServiceLocator, Finkit.ManicTime.Shared.Plugins.IServiceRegistry
@@ -89,7 +89,12 @@ namespace Finkit.ManicTime.Shared.ObjectBuilding
 
         public T Build<T>() => (T)Build(typeof(T));
 
-        public T GetInstance<T>() => Build<T>();
+        /// <summary>The registered T, else a new T built from the services; the new one is not kept.</summary>
+        public T GetInstance<T>()
+        {
+            lock (_lock)
+                return _instances.TryGetValue(typeof(T), out var existing) ? (T)existing[existing.Count - 1] : (T)Construct(typeof(T));
+        }
 
         public void RegisterInstance<T>(T instance) => Register(typeof(T), instance);
 
@@ -129,16 +134,21 @@ namespace Finkit.ManicTime.Shared.ObjectBuilding
             {
                 if (_instances.TryGetValue(type, out var existing))
                     return existing[existing.Count - 1];
-                if (type.IsInterface || type.IsAbstract)
-                    throw new InvalidOperationException($"Nothing is registered for {type.FullName}.");
-                var constructor = type.GetConstructors(BindingFlags.Public | BindingFlags.Instance)
-                    .OrderByDescending(c => c.GetParameters().All(p => IsService(p.ParameterType)))
-                    .ThenByDescending(c => c.GetParameters().Length)
-                    .FirstOrDefault() ?? throw new InvalidOperationException($"{type.FullName} has no public constructor.");
-                var instance = constructor.Invoke(constructor.GetParameters().Select(p => Build(p.ParameterType)).ToArray());
+                var instance = Construct(type);
                 Register(type, instance);
                 return instance;
             }
+        }
+
+        private object Construct(Type type)
+        {
+            if (type.IsInterface || type.IsAbstract)
+                throw new InvalidOperationException($"Nothing is registered for {type.FullName}.");
+            var constructor = type.GetConstructors(BindingFlags.Public | BindingFlags.Instance)
+                .OrderByDescending(c => c.GetParameters().All(p => IsService(p.ParameterType)))
+                .ThenByDescending(c => c.GetParameters().Length)
+                .FirstOrDefault() ?? throw new InvalidOperationException($"{type.FullName} has no public constructor.");
+            return constructor.Invoke(constructor.GetParameters().Select(p => Build(p.ParameterType)).ToArray());
         }
     }
 }
