@@ -65,9 +65,6 @@ namespace Finkit.ManicTime.Client.Views
 
         public abstract WizardModel<TState> GetNextPage();
 
-        /// <summary>The wizard's Cancel button.</summary>
-        public void Cancel() => OnCancel();
-
         protected virtual void OnCancel() => OnCloseRequested(MessageButtons.Cancel);
 
         protected void OnCloseRequested(MessageButtons buttons) => CloseRequested?.Invoke(buttons);
