@@ -1,4 +1,5 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using CalendarServer;
@@ -91,12 +92,24 @@ namespace Tests
             Assert.Equal(new[] { "Night shift", "Offsite", "Standup" }, result.Activities.OrderBy(a => a.StartTime).Select(a => a.Name));
         }
 
-        [Fact]
-        public void SearchGivesTheRangesAppointmentsNewestFirst()
+        [Theory]
+        [InlineData("")]
+        // The range is asked for in the same form where the time separator is not a colon.
+        [InlineData("fi-FI")]
+        public void SearchGivesTheRangesAppointmentsNewestFirst(string culture)
         {
-            var found = _host.Search(Type, Timeline(), Day, Day.AddDays(1));
+            var before = CultureInfo.CurrentCulture;
+            CultureInfo.CurrentCulture = new CultureInfo(culture);
+            try
+            {
+                var found = _host.Search(Type, Timeline(), Day, Day.AddDays(1));
 
-            Assert.Equal(new[] { "Holiday", "Offsite", "Standup", "Night shift" }, found.Select(a => a.Name));
+                Assert.Equal(new[] { "Holiday", "Offsite", "Standup", "Night shift" }, found.Select(a => a.Name));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = before;
+            }
         }
 
         [Theory]
@@ -117,6 +130,28 @@ namespace Tests
 
             // The night shift started the day before; the display name adds location and categories.
             Assert.Equal(new[] { "Offsite", "Standup (Room 4)[Team, Daily]" }, activities.Select(a => a.DisplayName).OrderBy(n => n));
+        }
+
+        [Fact]
+        public void ImporterGivesEveryItemOfABusyDayOnThePasswordPath()
+        {
+            var (file, before) = (Path.GetTempFileName(), Environment.GetEnvironmentVariable("EXCHANGE_WS_DATA"));
+            File.WriteAllText(file, "{\"calendars\": [{\"id\": \"work\", \"events\": [" + string.Join(", ", Enumerable.Range(0, 20).Select(i =>
+                $"{{\"id\": \"b{i}\", \"subject\": \"Call {i}\", \"start\": \"{Day.AddMinutes(30 * i):s}\", \"end\": \"{Day.AddMinutes(30 * i + 20):s}\"}}")) + "]}]}");
+            Environment.SetEnvironmentVariable("EXCHANGE_WS_DATA", file);
+            try
+            {
+                var timeline = Timeline();
+                timeline.Properties[ExchangeCalendarTimelineProperty.Username] = "user";
+                timeline.Properties[ExchangeCalendarTimelineProperty.Password] = "secret";
+
+                Assert.Equal(20, Import(timeline, Day, Day.AddDays(1)).Length);
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("EXCHANGE_WS_DATA", before);
+                File.Delete(file);
+            }
         }
 
         [Fact]

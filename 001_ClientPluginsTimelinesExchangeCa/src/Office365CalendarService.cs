@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Net.Http;
 using System.Net.Http.Headers;
@@ -61,10 +62,10 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             // The service's address is a setting (GRAPH_ADDRESS), the real one unless it is set.
             var address = Environment.GetEnvironmentVariable("GRAPH_ADDRESS") ?? "https://graph.microsoft.com/v1.0/";
 
-            // The range is formatted without a time zone offset, and at most 1000 events come back
-            // from this single request.
+            // The range is formatted without a time zone offset, in the invariant culture, and at
+            // most 1000 events come back from this single request.
             var response = await httpClient.GetAsync(
-                $"{address}me/calendarview?startdatetime={from:yyyy-MM-ddTHH:mm:ss}&enddatetime={to:yyyy-MM-ddTHH:mm:ss}" +
+                string.Create(CultureInfo.InvariantCulture, $"{address}me/calendarview?startdatetime={from:yyyy-MM-ddTHH:mm:ss}&enddatetime={to:yyyy-MM-ddTHH:mm:ss}") +
                 "&$top=1000" +
                 "&$select=subject,start,end,isAllDay,isCancelled,body,sensitivity,iCalUId,type,location,categories,showAs").ConfigureAwait(false);
 

@@ -22,6 +22,15 @@ namespace Exchange365WS
         {
         }
 
+        /// <summary>There is no channel here, so closing or aborting the client lets go of nothing.</summary>
+        public void Close()
+        {
+        }
+
+        public void Abort()
+        {
+        }
+
         public FindItemResponse FindItem(FindItemRequest request)
         {
             var dataFile = Environment.GetEnvironmentVariable("EXCHANGE_WS_DATA");

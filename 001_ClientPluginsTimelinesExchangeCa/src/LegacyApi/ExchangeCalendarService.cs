@@ -22,13 +22,22 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi {
 			ExchangeServicePortTypeClient exchangeServicePortTypeClient = new ExchangeServicePortTypeClient(binding, endpointAddress);
 			exchangeServicePortTypeClient.ClientCredentials.UserName.UserName = username;
 			exchangeServicePortTypeClient.ClientCredentials.UserName.Password = password;
+			// As the cloud calendar's request, at most 1000 items come back.
 			CalendarViewType item = new CalendarViewType {
 				StartDate = from,
 				EndDate = to,
-				MaxEntriesReturned = 16,
+				MaxEntriesReturned = 1000,
 				MaxEntriesReturnedSpecified = true
 			};
-			return GetCalendarItems(exchangeServicePortTypeClient, item);
+			// The client is closed after its call, or aborted when the call fails.
+			try {
+				IEnumerable<CalendarItemType> calendarItems = GetCalendarItems(exchangeServicePortTypeClient, item);
+				exchangeServicePortTypeClient.Close();
+				return calendarItems;
+			} catch {
+				exchangeServicePortTypeClient.Abort();
+				throw;
+			}
 		}
 
 		private static IEnumerable<CalendarItemType> GetCalendarItems(ExchangeServicePortTypeClient client, CalendarViewType calendarView) {
