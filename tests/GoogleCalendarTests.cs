@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Threading.Tasks;
 using CalendarServer;
 using ClientPlugins.Timelines.GoogleCalendar;
@@ -97,6 +98,7 @@ namespace Tests
             var timeline = Timeline("work");
             var (result, error) = _host.LoadDay(Type, timeline, new DateTime(2026, 12, 14))[timeline];
 
+            Assert.Equal((Type, "ActivityTimelines.TimelineCategory.TimeTracking"), (timeline.TypeName, timeline.GenericTypeName));
             Assert.Null(error);
             Assert.Equal(new[] { "Training", "Standup - Room 4" }, result.Activities.OrderBy(a => a.StartTime).Select(a => a.DisplayName));
             var group = Assert.Single(result.Activities.Select(a => a.Group).Distinct());
@@ -125,6 +127,20 @@ namespace Tests
             Assert.Null(wizard.Error);
             Assert.Equal(new[] { "work Work #1587dc False", "home Home #33aa33 True" },
                 wizard.CalendarList.Select(c => $"{c.Id} {c.Title} {c.Color} {c.IsChecked}"));
+        }
+
+        [Fact]
+        public void WizardWithNoCalendarListAsksForACalendarOnNext()
+        {
+            var wizard = (AddGoogleCalendarTimelineViewModel)_host.Registry.AddTimelineViewModelFactories[Type]();
+            wizard.State = new TimelineEditorWizardState { EditedTimeline = Timeline("home") };
+
+            // As after a failed load of the calendar list; the check that runs on the dispatcher
+            // runs on the test's thread here.
+            var next = typeof(AddGoogleCalendarTimelineViewModel).GetMethod("CanMoveToNextPageInner", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(wizard, null);
+
+            Assert.False((bool)next!);
+            Assert.Equal(Localization.ErrorNoCalendarsSelected, Assert.IsType<ArgumentException>(wizard.Error).Message);
         }
 
         [Theory]

@@ -50,7 +50,7 @@ public class GoogleCalendarLoaderPlugin
         // Each call of the factory builds a new timeline; multiple instances are allowed on the
         // type above.
         timelineTypeRegistry.RegisterTimelineFactory(TimelineTypeName, () =>
-            new GoogleCalendarTimeline(timelineType, PluginNameKey, "ManicTime.Plugin.GoogleCalendar.ApiKey",
+            new GoogleCalendarTimeline(timelineType, TimelineTypeName, "ActivityTimelines.TimelineCategory.TimeTracking",
                 timeline => timeline.TimelineType.GetDefaultDisplayName()));
 
         timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName,

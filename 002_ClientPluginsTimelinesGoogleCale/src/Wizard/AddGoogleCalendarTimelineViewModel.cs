@@ -271,8 +271,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // Refresh interval is fixed at three minutes for both new and edited timelines,
             // overwriting any earlier value.
             googleCalendarTimeline.UpdateInterval = System.TimeSpan.FromMinutes(3.0);
-            // CalendarList is null if it was never loaded, which throws here.
-            GoogleCalendarListItem[] array = CalendarList.Where(gcli => gcli.IsChecked).ToArray();
+            // CalendarList is null if it was never loaded, and then no calendar is selected.
+            GoogleCalendarListItem[] array = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(gcli => gcli.IsChecked).ToArray();
             // At least one calendar must be selected; otherwise the error is shown and the page
             // stays open.
             if (!array.Any())
