@@ -58,16 +58,16 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			var rootFolder = app.GetType().InvokeMember("Session", BindingFlags.GetProperty, null, app, Array.Empty<object>());
 			var activities = new List<Activity>();
 			var groups = new OutlookGroups();
-			// The result is used both as the category list and, further down, as the target of
-			// GetDefaultFolder, so it is released only after the calendar loop finishes.
-			var categoryFolders = app.GetType().InvokeMember("Categories", BindingFlags.InvokeMethod, null, app, new object[] {"Name"});
+			// The MAPI namespace gives both the category list and, further down, the default calendar
+			// folder, so it is released only after the calendar loop finishes.
+			var categoryFolders = app.GetType().InvokeMember("GetNamespace", BindingFlags.InvokeMethod, null, app, new object[] {"MAPI"});
 
 			try
 			{
 				// A COMException while reading categories is swallowed, so the groups list may end
 				// up empty but the import carries on.
 				var categoryFoldersEnumeration = (System.Collections.IEnumerable)categoryFolders.GetType().InvokeMember(
-					"GetEnumerator",
+					"Categories",
 					BindingFlags.GetProperty,
 					null,
 					categoryFolders,
@@ -128,14 +128,14 @@ folder.GetType().InvokeMember("Sort", BindingFlags.InvokeMethod, null, folder, n
 
 //Restrict to events where event start or end is inbetween from and to
 var restrictedEvents = folder.GetType().InvokeMember("Restrict", BindingFlags.InvokeMethod, null, folder, new object[] {sFilter});
-var restrictedEnum = restrictedEvents.GetType().InvokeMember("GetEnumerator", BindingFlags.InvokeMethod, null, restrictedEvents, null);
+var restrictedEnum = restrictedEvents.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, restrictedEvents, null);
 
 // The lookup is keyed by the lower-cased subject and is created fresh for each calendar. So
 // "Standup" and "standup" share one group within a calendar but not across calendars.
 var groupsByCategory = new Dictionary<string, Group>();
 
-// The restricted set is walked with GetNext until it returns null, and each item is released
-// before the next one is fetched.
+// The restricted set is walked with GetFirst and GetNext until it returns null, and each item is
+// released before the next one is fetched.
 while (restrictedEnum != null)
 {
 var start = (DateTime)restrictedEnum.GetType().InvokeMember("Start", BindingFlags.GetProperty, null, restrictedEnum, null);
@@ -176,12 +176,12 @@ if (!allDayEvent && start <= to && end >= from && start < end || allDayEvent && 
 		activity.Group = groupsByCategory[groupName.ToLower()];
 	}
 
-	// AdditionalData is empty only when both body and organizer are empty. When only the organizer
-	// is present, it is used without the From prefix.
+	// AdditionalData is empty only when both body and organizer are empty. The organizer follows the
+	// From prefix, on a line after the body when there is one.
 	activity.AdditionalData = String.IsNullOrEmpty(body) && String.IsNullOrEmpty(organizer) ? "" : 
-		(String.IsNullOrEmpty(body)) ? organizer : 
-		(String.IsNullOrEmpty(organizer)) ? "OutlookCalendar.From" + body : 
-		"OutlookCalendar.From" + body + Environment.NewLine + organizer;
+		(String.IsNullOrEmpty(body)) ? "OutlookCalendar.From" + organizer : 
+		(String.IsNullOrEmpty(organizer)) ? body : 
+		body + Environment.NewLine + "OutlookCalendar.From" + organizer;
 
 	// An all-day item covers the whole requested period and is marked active.
 	if (allDayEvent)
@@ -206,6 +206,7 @@ if (!allDayEvent && start <= to && end >= from && start < end || allDayEvent && 
 	
 }
 
+	Marshal.ReleaseComObject(restrictedEvents);
 	Marshal.ReleaseComObject(folder);
 	Marshal.ReleaseComObject(directoryFolder);
 
@@ -267,14 +268,14 @@ return activities.ToArray();
 			{
 				try
 				{
-					var defaultMessageClass = currentFolder.GetType().InvokeMember("DefaultMessageClass", BindingFlags.GetProperty, null, currentFolder, Array.Empty<object>());
+					var defaultItemType = currentFolder.GetType().InvokeMember("DefaultItemType", BindingFlags.GetProperty, null, currentFolder, Array.Empty<object>());
 
 					var name = currentFolder.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, currentFolder, Array.Empty<object>());
 					var entryId = currentFolder.GetType().InvokeMember("EntryID", BindingFlags.GetProperty, null, currentFolder, Array.Empty<object>());
 
-					// The value 1 is compared as the folder's DefaultMessageClass, and only
-					// matching folders are listed.
-					if ((int)defaultMessageClass == 1)
+					// The default item type 1 is the appointment, so only calendar folders are
+					// listed.
+					if ((int)defaultItemType == 1)
 					{
 						list.Add(new OutlookCalendarFolder()
 							{
@@ -286,7 +287,7 @@ return activities.ToArray();
 
 					// Descends into matching folders at any depth, and into other folders only at
 					// levels 0 and 1, which limits the walk through mail folder trees.
-					if ((int)defaultMessageClass == 1 || nestingLevel <= 1)
+					if ((int)defaultItemType == 1 || nestingLevel <= 1)
 						AppendCalendarFolders(list, (String.IsNullOrEmpty(displayName)) ? name.ToString() : displayName + " -> " + ((name != null) ? name.ToString() : null), subfolders, nestingLevel + 1);
 
 					Marshal.ReleaseComObject(subfolders);
