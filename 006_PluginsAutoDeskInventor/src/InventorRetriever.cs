@@ -46,6 +46,7 @@ namespace Plugins.AutoDeskInventor
         private DocumentInfo GetAutodeskInventorDocumentInfo()
         {
             object inventorInstance = null;
+            dynamic inventorApplication = null;
             DocumentInfo documentInfo = null;
 
             try
@@ -53,9 +54,10 @@ namespace Plugins.AutoDeskInventor
                 inventorInstance = Finkit.ManicTime.Common.Win32.COM.MarshalEx.GetActiveObject("Inventor.Application");
                 // Late-bound reflection lets the plugin read properties without referencing the
                 // application's type library.
-                dynamic inventorApplication = inventorInstance.GetType().InvokeMember("ActiveDocument", System.Reflection.BindingFlags.GetProperty, null, inventorInstance, null);
-                dynamic inventorApplicationFullName = inventorApplication.GetType().InvokeMember("FullName", System.Reflection.BindingFlags.GetProperty, null, inventorApplication, null);
-                // A null or empty path, such as an unsaved document, reports no document at all.
+                inventorApplication = inventorInstance.GetType().InvokeMember("ActiveDocument", System.Reflection.BindingFlags.GetProperty, null, inventorInstance, null);
+                dynamic inventorApplicationFullName = inventorApplication?.GetType().InvokeMember("FullName", System.Reflection.BindingFlags.GetProperty, null, inventorApplication, null);
+                // No active document, or a null or empty path, such as an unsaved document, reports
+                // no document at all.
                 if (string.IsNullOrEmpty(inventorApplicationFullName))
                 {
                     documentInfo = null;
@@ -74,6 +76,10 @@ namespace Plugins.AutoDeskInventor
             {
                 // GetActiveObject may throw before assignment, so release only a reference
                 // actually obtained.
+                if (inventorApplication != null)
+                {
+                    Marshal.ReleaseComObject(inventorApplication);
+                }
                 if (inventorInstance != null)
                 {
                     Marshal.ReleaseComObject(inventorInstance);
