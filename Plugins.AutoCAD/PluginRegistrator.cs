@@ -1,6 +1,5 @@
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 using Finkit.ManicTime.Shared.Plugins;
-using Plugins.AutoCAD;
 
 namespace Plugins.AutoCAD
 {
