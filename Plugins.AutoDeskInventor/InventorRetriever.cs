@@ -1,7 +1,10 @@
+using Finkit.ManicTime.Common.Win32.COM;
 using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
+using ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking;
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using System.Runtime.InteropServices;
 
 namespace Plugins.AutoDeskInventor
@@ -11,12 +14,12 @@ namespace Plugins.AutoDeskInventor
     /// being reused.
     /// </summary>
     [DocumentRetreiver(DocumentCacheOption = DocumentCacheOption.Never)]
-    public class InventorRetriever : ManicTime.Client.Tracker.Win.EventTracking.Publishers.ApplicationTracking.Handlers.DocumentTracking.DocumentRetreiverBase
+    public class InventorRetriever : DocumentRetreiverBase
     {
         /// <summary>
         /// The COM busy result, returned when the application is too busy to take the call.
         /// </summary>
-        private const uint RpcServerCallRetryLater = 2147549450u;
+        private const uint RpcServerCallRetryLater = 0x8001010A;
 
         /// <summary>
         /// Process names are compared ignoring case, so any casing of "Inventor" matches.
@@ -45,44 +48,41 @@ namespace Plugins.AutoDeskInventor
 
         private DocumentInfo GetAutodeskInventorDocumentInfo()
         {
-            object inventorInstance = null;
-            dynamic inventorApplication = null;
-            DocumentInfo documentInfo = null;
+            object inventorApplication = null;
+            dynamic activeDocument = null;
 
             try
             {
-                inventorInstance = Finkit.ManicTime.Common.Win32.COM.MarshalEx.GetActiveObject("Inventor.Application");
+                inventorApplication = MarshalEx.GetActiveObject("Inventor.Application");
                 // Late-bound reflection lets the plugin read properties without referencing the
                 // application's type library.
-                inventorApplication = inventorInstance.GetType().InvokeMember("ActiveDocument", System.Reflection.BindingFlags.GetProperty, null, inventorInstance, null);
-                dynamic inventorApplicationFullName = inventorApplication?.GetType().InvokeMember("FullName", System.Reflection.BindingFlags.GetProperty, null, inventorApplication, null);
+                activeDocument = inventorApplication.GetType().InvokeMember("ActiveDocument", BindingFlags.GetProperty, null, inventorApplication, null);
+                dynamic fullName = activeDocument?.GetType().InvokeMember("FullName", BindingFlags.GetProperty, null, activeDocument, null);
                 // No active document, or a null or empty path, such as an unsaved document, reports
                 // no document at all.
-                if (string.IsNullOrEmpty(inventorApplicationFullName))
+                if (string.IsNullOrEmpty(fullName))
                 {
-                    documentInfo = null;
-                    return documentInfo;
+                    return null;
                 }
 
-                documentInfo = new DocumentInfo
+                return new DocumentInfo
                 {
-                    DocumentGroupName = Path.GetFileName(inventorApplicationFullName),
-                    DocumentName = inventorApplicationFullName,
+                    DocumentGroupName = Path.GetFileName(fullName),
+                    DocumentName = fullName,
                     DocumentType = "Inventor Application File"
                 };
-                return documentInfo;
             }
             finally
             {
                 // GetActiveObject may throw before assignment, so release only a reference
                 // actually obtained.
+                if (activeDocument != null)
+                {
+                    Marshal.ReleaseComObject(activeDocument);
+                }
                 if (inventorApplication != null)
                 {
                     Marshal.ReleaseComObject(inventorApplication);
-                }
-                if (inventorInstance != null)
-                {
-                    Marshal.ReleaseComObject(inventorInstance);
                 }
             }
         }
