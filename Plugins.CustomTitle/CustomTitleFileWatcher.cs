@@ -12,12 +12,12 @@ namespace Plugins.CustomTitle
     {
         private readonly object _lock;
         private FileSystemWatcher _watcher;
-        private FileSystemWatcher _watcherForFile;
+        private FileSystemWatcher _folderWatcher;
 
         private readonly string _path;
         private readonly string _fileName;
         private readonly string _directory;
-        private readonly string _fileDirectoryName;
+        private readonly string _parentDirectory;
 
         public event EventHandler Changed;
 
@@ -31,7 +31,7 @@ namespace Plugins.CustomTitle
             _directory = Path.GetDirectoryName(path);
             // This is the parent of the folder that holds the file, e.g. "C:\a\b\rules.txt" gives
             // "C:\a\b" and "C:\a".
-            _fileDirectoryName = Path.GetDirectoryName(_directory);
+            _parentDirectory = Path.GetDirectoryName(_directory);
 
         }
 
@@ -55,10 +55,10 @@ namespace Plugins.CustomTitle
 
                     // The first watcher cannot see its own folder being renamed, so this one
                     // watches the parent folder for renames only.
-                    _watcherForFile = new FileSystemWatcher(_fileDirectoryName);
-                    _watcherForFile.IncludeSubdirectories = false;
-                    _watcherForFile.Renamed += OnFileSystemChanged;
-                    _watcherForFile.EnableRaisingEvents = true;
+                    _folderWatcher = new FileSystemWatcher(_parentDirectory);
+                    _folderWatcher.IncludeSubdirectories = false;
+                    _folderWatcher.Renamed += OnFileSystemChanged;
+                    _folderWatcher.EnableRaisingEvents = true;
                 }
                 catch (Exception exception)
                 {
@@ -81,12 +81,12 @@ namespace Plugins.CustomTitle
                     _watcher.Dispose();
                     _watcher = null;
                 }
-                if (_watcherForFile != null)
+                if (_folderWatcher != null)
                 {
-                    _watcherForFile.EnableRaisingEvents = false;
-                    _watcherForFile.Renamed -= OnFileSystemChanged;
-                    _watcherForFile.Dispose();
-                    _watcherForFile = null;
+                    _folderWatcher.EnableRaisingEvents = false;
+                    _folderWatcher.Renamed -= OnFileSystemChanged;
+                    _folderWatcher.Dispose();
+                    _folderWatcher = null;
                 }
             }
         }
@@ -119,10 +119,10 @@ namespace Plugins.CustomTitle
         {
             var sameFolderWasRenamed = string.Compare(eventArgs.OldFullPath, _directory, StringComparison.Ordinal) == 0;
             // The folder was renamed back to the expected path and the file exists inside it.
-            var fileWasRenamedInTheSameFolder = string.Compare(eventArgs.FullPath, _directory, StringComparison.Ordinal) == 0 && File.Exists(Path.Combine(eventArgs.FullPath, _fileName));
+            var folderWasRenamedBack = string.Compare(eventArgs.FullPath, _directory, StringComparison.Ordinal) == 0 && File.Exists(Path.Combine(eventArgs.FullPath, _fileName));
 
             var fileWasRenamed =
-                (sameFolderWasRenamed || fileWasRenamedInTheSameFolder) && 
+                (sameFolderWasRenamed || folderWasRenamedBack) && 
                 File.Exists(Path.Combine(eventArgs.FullPath, _fileName));
 
             // The file itself was renamed away, which needs a reload just as a delete does.

@@ -33,7 +33,7 @@ namespace Plugins.CustomTitle
         private readonly RecentFileCache m_recentFileCache;
         private CustomTitleFileWatcher m_watcher;
         private string m_local_rules_file = null;
-        private string m_comon_rules_file = null;
+        private string m_common_rules_file = null;
         /// <summary>
         /// Guards m_title_rules, the recent-file cache and the watcher, because the watcher's
         /// Changed event can fire on another thread while GetDocument or Dispose runs.
@@ -57,14 +57,14 @@ namespace Plugins.CustomTitle
         }
 
         private string m_CommonRulesFile =>
-            m_comon_rules_file??(m_comon_rules_file = m_comon_rules_file = GetCommonRulesFilePath());
+            m_common_rules_file??(m_common_rules_file = GetCommonRulesFilePath());
 
         /// <summary>
         /// Rules are read once and kept until WatcherOnChanged clears them. Local rules come before
         /// common rules, so for the same process a local rule is tried first.
         /// </summary>
         private WindowRule[] m_TitleRules =>
-            m_title_rules??(m_title_rules = m_title_rules = ReadRulesFromFile(m_LocalRulesFile)
+            m_title_rules??(m_title_rules = ReadRulesFromFile(m_LocalRulesFile)
                                                              .Union(ReadRulesFromFile(m_CommonRulesFile)).ToArray());
 
         public string GetCommonRulesFilePath()
@@ -299,7 +299,7 @@ namespace Plugins.CustomTitle
                 IOHelper.PerformIOActionWithRetry(() =>
                 {
                     if (File.Exists(filename))
-                        fileText = File.ReadAllText(filename, UTF8Encoding.UTF8);
+                        fileText = File.ReadAllText(filename, Encoding.UTF8);
                 });
 
                 // Each rule is one line with tab-separated columns: 0 is the process name, 1 the
@@ -343,8 +343,6 @@ namespace Plugins.CustomTitle
             if (value == null)
                 return null;
             value = value.Trim();
-            if (value == null)
-                return null;
             if (string.IsNullOrEmpty(value))
                 return null;
             return value;

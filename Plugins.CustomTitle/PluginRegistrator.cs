@@ -9,7 +9,7 @@ using ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking;
 
 namespace Plugins.CustomTitle
 {
-    [Finkit.ManicTime.Shared.Plugins.Plugin]
+    [Plugin]
     public class PluginRegistrator : IDisposable
     {
         private readonly CustomTitleRetreiver _customTitleRetreiver;

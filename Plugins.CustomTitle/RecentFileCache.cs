@@ -40,7 +40,7 @@ namespace Plugins.CustomTitle
             return _retryCount > 10;
         }
 
-        internal class DocumentCacheEntry : ManicTime.Client.Tracker.EventTracking.Publishers.ApplicationTracking.DocumentCache
+        internal class DocumentCacheEntry : DocumentCache
         {
             public nint CachedWindowHandle { get; set; }
             public DocumentCacheEntry(ApplicationInfo applicationInfo, DocumentInfo documentInfo, DocumentCacheOption option) : base(applicationInfo, documentInfo, option)
