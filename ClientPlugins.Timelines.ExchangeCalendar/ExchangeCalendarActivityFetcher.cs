@@ -37,17 +37,12 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
     public IEnumerable<Activity> Enumerate(Timeline timeline, int startDate, int endDate, string query, bool matchAdditionalData)
     {
-      Func<Group> func = () => this.timelineEntityFactory.Create<Group>(timeline);
-      Func<Activity> func2 = () => this.timelineEntityFactory.Create<Activity>(timeline);
-
       List<MyAppoinment> appoinments = this.office365CalenderService.GetAppoinments(timeline, startDate, endDate);
 
       List<Activity> activities = new List<Activity>();
       foreach (MyAppoinment current in appoinments)
       {
-        Activity activity;
-
-        activity = this.timelineEntityFactory.Create<Activity>(timeline);
+        var activity = this.timelineEntityFactory.Create<Activity>(timeline);
         // Appointments whose text form is empty are skipped and produce no activity.
         if (current.ToString() != "")
         {

@@ -6,6 +6,8 @@ using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Folders;
 using Finkit.ManicTime.Plugins.Groups;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Extensions;
+using Finkit.ManicTime.Shared.Helpers;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -39,25 +41,21 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
     {
       // Work runs off the calling thread; onLoadComplete is invoked from the worker, not the
       // caller's thread.
-      Finkit.ManicTime.Shared.Helpers.ThreadHelper.QueueUserWorkItem(() =>
+      ThreadHelper.QueueUserWorkItem(() =>
       {
         try
         {
-          Func<Group> func = () => this.timelineEntityFactory.Create<Group>(timelinesWithTimestamps.Keys.ToList<Timeline>().First<Timeline>());
-          Func<Activity> func2 = () => this.timelineEntityFactory.Create<Activity>(timelinesWithTimestamps.Keys.ToList<Timeline>().First<Timeline>());
-          var mguid = new Finkit.ManicTime.Shared.Helpers.TimestampGeneratorHelper();
+          var timestampGenerator = new TimestampGeneratorHelper();
 
           // Only the first timeline is queried; with an empty dictionary First throws and the
           // catch reports the error. Local times are converted to local dates for the range; the
           // last day is the one before toLocalTime, which is the start of the next day.
-          List<MyAppoinment> appoinments = this.office365CalenderService.GetAppoinments(timelinesWithTimestamps.Keys.ToList<Timeline>().First<Timeline>(), Finkit.ManicTime.Shared.Extensions.DateTimeExtensions.ToLocalDate(fromLocalTime), Finkit.ManicTime.Shared.Extensions.DateTimeExtensions.ToLocalDate(toLocalTime) - 1);
+          List<MyAppoinment> appoinments = this.office365CalenderService.GetAppoinments(timelinesWithTimestamps.Keys.First(), fromLocalTime.ToLocalDate(), toLocalTime.ToLocalDate() - 1);
 
           List<Activity> totalAppoints = new List<Activity>();
           foreach (var current in appoinments)
           {
-            Activity activity;     
-
-            activity = this.timelineEntityFactory.Create<Activity>(timelinesWithTimestamps.Keys.ToList<Timeline>().First<Timeline>());
+            var activity = this.timelineEntityFactory.Create<Activity>(timelinesWithTimestamps.Keys.First());
 
             var startTimeLocal = current.StartTime;
             var endTimeLocal = current.EndTime;
@@ -97,7 +95,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
 
                 // Timestamp is derived from the finished activity, so it must come after name,
                 // times and class id are set.
-                activity.TimestampId = mguid.GetTimestampByActivity(activity);
+                activity.TimestampId = timestampGenerator.GetTimestampByActivity(activity);
                 totalAppoints.Add(activity);
             }
           }

@@ -2,6 +2,7 @@ using ClientPlugins.Timelines.ExchangeCalendar.Wizard;
 using Finkit.ManicTime.Client.ActivityTimelines;
 using Finkit.ManicTime.Client.Plugins;
 using Finkit.ManicTime.Client.Views;
+using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
@@ -30,7 +31,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             ISourceTypeRegistry sourceTypeRegistry,
             IObjectBuilder objectBuilder,
             PluginContext pluginContext,
-            Finkit.ManicTime.Shared.Plugins.IServiceRegistry serviceRegistry)
+            IServiceRegistry serviceRegistry)
         {
             this.translator = translator;
 
@@ -78,7 +79,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             sourceTypeRegistry.RegisterSourceType(new SourceType(
                 ExchangeCalendarLoaderPluginConstants.TimelineTypeName,
                     () => translator.GetTranslation(ManicTime_Plugin_ExchangeCalendar_Name), 7).
-                WithHelpTopic(Finkit.ManicTime.Common.WebTopics.HelpAddExchangeTimeline).
+                WithHelpTopic(WebTopics.HelpAddExchangeTimeline).
                 WithIcon32Path("pack://application:,,,/ClientPlugins.Timelines.ExchangeCalendar;component/Resources/Exchange-main.ico").
                 WithGetDescription(() => translator.GetTranslation(Translations.SourceType_ExchangeCalendar_Description)));
         }

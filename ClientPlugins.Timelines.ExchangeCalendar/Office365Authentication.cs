@@ -80,7 +80,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar
             {
                 // Only a refusal that needs user interaction falls back to an interactive sign-in;
                 // any other failure is logged and the stored credentials stay as they were.
-                if (ex is Microsoft.Identity.Client.MsalUiRequiredException)
+                if (ex is MsalUiRequiredException)
                 {
                     await AuthenticateAsync().ConfigureAwait(false);
                 }

@@ -23,7 +23,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi {
 			exchangeServicePortTypeClient.ClientCredentials.UserName.UserName = username;
 			exchangeServicePortTypeClient.ClientCredentials.UserName.Password = password;
 			// As the cloud calendar's request, at most 1000 items come back.
-			CalendarViewType item = new CalendarViewType {
+			CalendarViewType calendarView = new CalendarViewType {
 				StartDate = from,
 				EndDate = to,
 				MaxEntriesReturned = 1000,
@@ -31,7 +31,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi {
 			};
 			// The client is closed after its call, or aborted when the call fails.
 			try {
-				IEnumerable<CalendarItemType> calendarItems = GetCalendarItems(exchangeServicePortTypeClient, item);
+				IEnumerable<CalendarItemType> calendarItems = GetCalendarItems(exchangeServicePortTypeClient, calendarView);
 				exchangeServicePortTypeClient.Close();
 				return calendarItems;
 			} catch {
@@ -45,16 +45,14 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.LegacyApi {
 			findItemType.ParentFolderIds = new DistinguishedFolderIdType[1] {
 				new DistinguishedFolderIdType()
 			};
-			FindItemType item = findItemType;
-			ItemResponseShapeType itemShape = new ItemResponseShapeType {
+			findItemType.ItemShape = new ItemResponseShapeType {
 				BaseShape = DefaultShapeNamesType.AllProperties
 			};
-			item.ItemShape = itemShape;
 			// Shallow searches only the calendar folder itself, not deleted items or subfolders.
 			findItemType.Traversal = ItemQueryTraversalType.Shallow;
 			findItemType.Item = calendarView;
-			((DistinguishedFolderIdType)item.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
-			FindItemRequest request = new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, item);
+			((DistinguishedFolderIdType)findItemType.ParentFolderIds[0]).Id = DistinguishedFolderIdNameType.calendar;
+			FindItemRequest request = new FindItemRequest(null, null, null, null, DateTimePrecisionType.Seconds, null, findItemType);
 			FindItemResponse findItemResponse = client.FindItem(request);
 			// Only the first response message is checked, since the request names a single folder;
 			// a Warning or Error class throws with the service's code and text.

@@ -15,7 +15,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
         /// to expire) and, when that works, saves the timeline. Blocks, since the wizard waits for
         /// the answer.
         /// </summary>
-        private bool TestConnectionAsync()
+        private bool TestConnectionAndSaveTimeline()
         {
             try
             {

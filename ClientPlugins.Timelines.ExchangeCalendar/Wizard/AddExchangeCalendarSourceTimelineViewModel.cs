@@ -131,9 +131,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 {
                     // Interval is stored as a TimeSpan but edited as whole seconds, e.g. 1 minute
                     // shows as "60".
-                    var timeSpan = State.EditedTimeline.UpdateInterval;
-                    var db = timeSpan.TotalSeconds;
-                    this.UpdateInterval = db.ToString();
+                    this.UpdateInterval = State.EditedTimeline.UpdateInterval.TotalSeconds.ToString();
 
                     _credentials.SetGlobalCredentialsFromTimelineOptions(timelineConfiguration);
                 }
@@ -190,7 +188,7 @@ namespace ClientPlugins.Timelines.ExchangeCalendar.Wizard
                 }
 
                 // Test Connection Before Move
-                if (TestConnectionAsync())
+                if (TestConnectionAndSaveTimeline())
                 {
                     return true;
                 }
