@@ -29,22 +29,22 @@ namespace ClientPlugins.Timelines.GoogleCalendar
         public Activity[] GetEvents(string timelineKey, Func<Group> createGroup, Func<Activity> createActivity, string[] calendarIds, DateTime from, DateTime to)
         {
             return gcalService.GetCalendarEvents(timelineKey, from, to, calendarIds)
-                .Result.SelectMany(a =>
+                .Result.SelectMany(calendar =>
                 {
                     // Read once per calendar, so every calendar uses the same snapshot only if
                     // settings do not change during the call.
                     var dayStartShift = globalAppSettings.GetSnapshot().GetDayStartShiftAsTimeSpan();
 
                     var group = createGroup();
-                    group.SourceId = a.Id;
-                    group.Color = a.Color;
-                    group.DisplayName = a.Title;
+                    group.SourceId = calendar.Id;
+                    group.Color = calendar.Color;
+                    group.DisplayName = calendar.Title;
                     group.DisplayKey = group.DisplayName;
 
                     // An all-day event is kept when its dates cover from's day; a timed event must
                     // start after the shifted start of from's day and end before the shifted start
                     // of to's day.
-                    return a.CalendarEvents
+                    return calendar.CalendarEvents
                         .Where(a => a.IsAllDay ? a.StartTime <= from.AsStartDate(dayStartShift) && a.EndTime >= to.AsStartDate(dayStartShift) : DateTimeHelper.FromUnshiftedDateTime(a.StartTime) > from.AsStartDate(dayStartShift) && DateTimeHelper.FromUnshiftedDateTime(a.EndTime) < to.AsStartDate(dayStartShift))
                         .Select(a =>
                         {

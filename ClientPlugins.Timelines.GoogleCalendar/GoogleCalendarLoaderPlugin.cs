@@ -5,9 +5,11 @@ using Finkit.ManicTime.Common;
 using Finkit.ManicTime.Plugins;
 using Finkit.ManicTime.Plugins.Activities;
 using Finkit.ManicTime.Plugins.Timelines;
+using Finkit.ManicTime.Shared.Ioc;
 using Finkit.ManicTime.Shared.ObjectBuilding;
 using Finkit.ManicTime.Shared.Plugins;
 using Finkit.ManicTime.Shared.Plugins.ServiceProviders.Manager;
+using ClientPlugins.Timelines.GoogleCalendar.Wizard;
 
 namespace ClientPlugins.Timelines.GoogleCalendar;
 
@@ -20,7 +22,7 @@ public class GoogleCalendarLoaderPlugin
     private const string PluginNameKey = "ManicTime.Plugin.GoogleCalendar.Name";
 
     public GoogleCalendarLoaderPlugin(
-        Finkit.ManicTime.Shared.Ioc.IServiceLocator serviceLocator,
+        IServiceLocator serviceLocator,
         ITranslator translator,
         ITimelineTypeRegistry timelineTypeRegistry,
         ISourceTypeRegistry sourceTypeRegistry,
@@ -56,11 +58,11 @@ public class GoogleCalendarLoaderPlugin
         timelineTypeRegistry.RegisterTimelineEntityFactory<SingleGroupActivity>(TimelineTypeName,
             () => new SingleGroupActivity());
 
-        sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, (IDayViewLoader)dayViewLoader);
+        sourceTypeRegistry.RegisterDayViewLoader(TimelineTypeName, dayViewLoader);
 
         // Passed as a method group, so the wizard view model is resolved anew each time the add
         // dialog opens.
-        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, serviceLocator.GetInstance<ClientPlugins.Timelines.GoogleCalendar.Wizard.AddGoogleCalendarTimelineViewModel>);
+        sourceTypeRegistry.RegisterAddTimelineViewModelFactory(TimelineTypeName, serviceLocator.GetInstance<AddGoogleCalendarTimelineViewModel>);
 
         // The source type uses the "_Ui" and "_Ui_Description" keys, which differ from the
         // timeline name key.
@@ -71,6 +73,6 @@ public class GoogleCalendarLoaderPlugin
                 .WithGetDescription(() =>
                     translator.GetTranslation(PluginNameKey + "_Ui_Description")));
 
-        sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, (IActivityFetcher)objectBuilder.Build<GoogleCalendarActivityFetcher>());
+        sourceTypeRegistry.RegisterActivityFetcher(TimelineTypeName, objectBuilder.Build<GoogleCalendarActivityFetcher>());
     }
 }

@@ -23,7 +23,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
         /// becomes that timeline's TimelineKey, so a later edit reloads calendars with the same
         /// key.
         /// </summary>
-        private readonly string clientId = System.Guid.NewGuid().ToString();
+        private readonly string timelineKey = Guid.NewGuid().ToString();
         private UserCredential googleCalendarCredentials;
         private CancellationTokenSource cancellationTokenSource;
 
@@ -130,8 +130,8 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             this.timelineFactory = timelineFactory;
             this.googleCalendarService = googleCalendarService;
 
-            Name = Translation.Current[ClientPlugins.Timelines.GoogleCalendar.Localization.TimelineTypeName];
-            Title = Translation.Current[ClientPlugins.Timelines.GoogleCalendar.Localization.TimelineTypeName];
+            Name = Translation.Current[Localization.TimelineTypeName];
+            Title = Translation.Current[Localization.TimelineTypeName];
             HelpTopic = WebTopics.HelpAddGoogleTimeline;
 
             AuthorizeCommand = new DelegateCommand(OnAuthorize);
@@ -144,7 +144,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 base.OnViewLoaded(isReloaded);
                 if (State.EditedTimeline != null)
                 {
-                    Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[ClientPlugins.Timelines.GoogleCalendar.Localization.TimelineTypeName] : State.EditedTimeline.DisplayName;
+                    Title = string.IsNullOrEmpty(State.EditedTimeline.DisplayName) ? Translation.Current[Localization.TimelineTypeName] : State.EditedTimeline.DisplayName;
                     await LoadCalendarList();
                 }
                 // The sign-in button is only enabled for a new timeline; an edited one keeps its
@@ -213,7 +213,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
             if (googleCalendarTimeline == null)
             {
-                CalendarList = await googleCalendarService.GetCalendarList(clientId);
+                CalendarList = await googleCalendarService.GetCalendarList(timelineKey);
             }
             else
             {
@@ -223,10 +223,10 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 // account are dropped silently.
                 if (googleCalendarTimeline.CalendarsToShow != null)
                 {
-                    EnumerableHelper.Each(CalendarList, (google) =>
+                    EnumerableHelper.Each(CalendarList, (calendar) =>
                     {
-                        if (googleCalendarTimeline.CalendarsToShow.Contains(google.Id))
-                            google.IsChecked = true;
+                        if (googleCalendarTimeline.CalendarsToShow.Contains(calendar.Id))
+                            calendar.IsChecked = true;
                     });
                 }
             }
@@ -235,7 +235,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
 
         private async Task<bool> ConnectToGoogle(CancellationToken cancellationToken)
         {
-            googleCalendarCredentials = await googleCalendarService.GetCredentialsAsync(clientId, cancellationToken);
+            googleCalendarCredentials = await googleCalendarService.GetCredentialsAsync(timelineKey, cancellationToken);
             return googleCalendarCredentials != null;
         }
 
@@ -244,7 +244,7 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
             // The check runs on the dispatcher thread because it reads and writes bound view-model
             // properties and may raise an error dialog; the outer task keeps the wizard's await
             // off the UI thread while it blocks on Invoke.
-            return await Task.Factory.StartNew(new Func<bool>(() => Application.Current.Dispatcher.Invoke(new Func<bool>(CanMoveToNextPageInner))));
+            return await Task.Factory.StartNew(() => Application.Current.Dispatcher.Invoke(CanMoveToNextPageInner));
         }
 
         private bool CanMoveToNextPageInner()
@@ -261,34 +261,34 @@ namespace ClientPlugins.Timelines.GoogleCalendar.Wizard
                 googleCalendarTimeline = (GoogleCalendarTimeline)timelineFactory.Create(GoogleCalendarLoaderPlugin.TimelineTypeName, GoogleCalendarLoaderPlugin.TimelineTypeName);
                 googleCalendarTimeline.SourceAddress = "";
                 googleCalendarTimeline.SourceTypeName = GoogleCalendarLoaderPlugin.TimelineTypeName;
-                googleCalendarTimeline.TimelineKey = clientId;
+                googleCalendarTimeline.TimelineKey = timelineKey;
             }
             else
             {
                 googleCalendarTimeline = (GoogleCalendarTimeline)State.EditedTimeline;
             }
-            googleCalendarTimeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current[ClientPlugins.Timelines.GoogleCalendar.Localization.NewTimelineName];
+            googleCalendarTimeline.DisplayName = !string.IsNullOrEmpty(Title) ? Title : Translation.Current[Localization.NewTimelineName];
             // Refresh interval is fixed at three minutes for both new and edited timelines,
             // overwriting any earlier value.
-            googleCalendarTimeline.UpdateInterval = System.TimeSpan.FromMinutes(3.0);
+            googleCalendarTimeline.UpdateInterval = TimeSpan.FromMinutes(3.0);
             // CalendarList is null if it was never loaded, and then no calendar is selected.
-            GoogleCalendarListItem[] array = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(gcli => gcli.IsChecked).ToArray();
+            GoogleCalendarListItem[] selectedCalendars = (CalendarList ?? Array.Empty<GoogleCalendarListItem>()).Where(calendar => calendar.IsChecked).ToArray();
             // At least one calendar must be selected; otherwise the error is shown and the page
             // stays open.
-            if (!array.Any())
+            if (!selectedCalendars.Any())
             {
                 Error = new ArgumentException(Localization.ErrorNoCalendarsSelected);
                 ConnectionStatusVisible = true;
                 return false;
             }
-            googleCalendarTimeline.CalendarsToShow = array.Select(gcli => gcli.Id).ToArray();
+            googleCalendarTimeline.CalendarsToShow = selectedCalendars.Select(calendar => calendar.Id).ToArray();
 
             // Only reached with a non-empty selection, so a timeline is never added or updated
             // with no calendars.
             if (State.EditedTimeline == null)
-                State.AddTimeline.Invoke(googleCalendarTimeline);
+                State.AddTimeline(googleCalendarTimeline);
             else
-                State.UpdateTimeline.Invoke(googleCalendarTimeline);
+                State.UpdateTimeline(googleCalendarTimeline);
             return true;
         }
 
