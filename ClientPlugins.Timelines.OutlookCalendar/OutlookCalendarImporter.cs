@@ -55,35 +55,35 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 				app = Activator.CreateInstance(comType);
 			}
 
-			var rootFolder = app.GetType().InvokeMember("Session", BindingFlags.GetProperty, null, app, Array.Empty<object>());
+			var session = app.GetType().InvokeMember("Session", BindingFlags.GetProperty, null, app, Array.Empty<object>());
 			var activities = new List<Activity>();
 			var groups = new OutlookGroups();
 			// The MAPI namespace gives both the category list and, further down, the default calendar
 			// folder, so it is released only after the calendar loop finishes.
-			var categoryFolders = app.GetType().InvokeMember("GetNamespace", BindingFlags.InvokeMethod, null, app, new object[] {"MAPI"});
+			var mapiNamespace = app.GetType().InvokeMember("GetNamespace", BindingFlags.InvokeMethod, null, app, new object[] {"MAPI"});
 
 			try
 			{
 				// A COMException while reading categories is swallowed, so the groups list may end
 				// up empty but the import carries on.
-				var categoryFoldersEnumeration = (System.Collections.IEnumerable)categoryFolders.GetType().InvokeMember(
+				var categories = (System.Collections.IEnumerable)mapiNamespace.GetType().InvokeMember(
 					"Categories",
 					BindingFlags.GetProperty,
 					null,
-					categoryFolders,
+					mapiNamespace,
 					Array.Empty<object>());
 
-				foreach (var oFolder in categoryFoldersEnumeration)
+				foreach (var category in categories)
 				{
 					var group = getNewGroup();
-					group.DisplayName = oFolder.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, oFolder, Array.Empty<object>()).ToString();
+					group.DisplayName = category.GetType().InvokeMember("Name", BindingFlags.GetProperty, null, category, Array.Empty<object>()).ToString();
 					group.DisplayKey = group.DisplayName;
-					group.Color = OutlookGroups.MapOutlookColorToColor((int)oFolder.GetType().InvokeMember("Color", BindingFlags.GetProperty, null, oFolder, Array.Empty<object>()));
+					group.Color = OutlookGroups.MapOutlookColorToColor((int)category.GetType().InvokeMember("Color", BindingFlags.GetProperty, null, category, Array.Empty<object>()));
 					group.SourceId = group.DisplayName;
 					groups.Add(group);
 				}
 				
-				Marshal.ReleaseComObject(categoryFoldersEnumeration);
+				Marshal.ReleaseComObject(categories);
 			}
 			catch (COMException)
 			{
@@ -92,22 +92,22 @@ namespace ClientPlugins.Timelines.OutlookCalendar
 			// The "g" format follows the current culture, so the filter text matches only where
 			// the mail client reads dates the same way. The filter selects any item overlapping
 			// the period, starting no later than to and ending no earlier than from.
-			var sFilter = "[Start] <= \"" + to.ToString("g") + "\" AND [End] >= \"" + from.ToString("g") + "\"";
+			var filter = "[Start] <= \"" + to.ToString("g") + "\" AND [End] >= \"" + from.ToString("g") + "\"";
 
 			foreach (var outlookCalendar in outlookCalendars)
 			{
-				object directoryFolder;
+				object calendarFolder;
 				// A null id selects the default calendar folder. Any other id is resolved from the
 				// session.
 				if (outlookCalendar.OutlookCalendarId == null)
 				{
-					directoryFolder = categoryFolders.GetType().InvokeMember("GetDefaultFolder", BindingFlags.InvokeMethod, null, categoryFolders, new object[] {9});
+					calendarFolder = mapiNamespace.GetType().InvokeMember("GetDefaultFolder", BindingFlags.InvokeMethod, null, mapiNamespace, new object[] {9});
 				}
 				else
 				{
-					directoryFolder = rootFolder.GetType().InvokeMember("GetFolderFromId", BindingFlags.InvokeMethod, null, rootFolder, new object[] {outlookCalendar.OutlookCalendarId});
+					calendarFolder = session.GetType().InvokeMember("GetFolderFromId", BindingFlags.InvokeMethod, null, session, new object[] {outlookCalendar.OutlookCalendarId});
 				}
-				var folder = directoryFolder.GetType().InvokeMember("Items", BindingFlags.GetProperty, null, directoryFolder, null);
+				var items = calendarFolder.GetType().InvokeMember("Items", BindingFlags.GetProperty, null, calendarFolder, null);
 
 //Store calendar name and color in group in case user doesn't want categories as groups
 var defaultGroup = getNewGroup();
@@ -123,57 +123,57 @@ groups.SetDefaultGroup(defaultGroup);
 				
 // Recurrences must be included before Sort and Restrict so that each repeated occurrence comes
 // back as its own item.
-folder.GetType().InvokeMember("IncludeRecurrences", BindingFlags.SetProperty, null, folder, new object[] {true});
-folder.GetType().InvokeMember("Sort", BindingFlags.InvokeMethod, null, folder, new object[] {"[Start]"});
+items.GetType().InvokeMember("IncludeRecurrences", BindingFlags.SetProperty, null, items, new object[] {true});
+items.GetType().InvokeMember("Sort", BindingFlags.InvokeMethod, null, items, new object[] {"[Start]"});
 
 //Restrict to events where event start or end is inbetween from and to
-var restrictedEvents = folder.GetType().InvokeMember("Restrict", BindingFlags.InvokeMethod, null, folder, new object[] {sFilter});
-var restrictedEnum = restrictedEvents.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, restrictedEvents, null);
+var restrictedEvents = items.GetType().InvokeMember("Restrict", BindingFlags.InvokeMethod, null, items, new object[] {filter});
+var appointment = restrictedEvents.GetType().InvokeMember("GetFirst", BindingFlags.InvokeMethod, null, restrictedEvents, null);
 
 // The lookup is keyed by the lower-cased subject and is created fresh for each calendar. So
 // "Standup" and "standup" share one group within a calendar but not across calendars.
-var groupsByCategory = new Dictionary<string, Group>();
+var groupsBySubject = new Dictionary<string, Group>();
 
 // The restricted set is walked with GetFirst and GetNext until it returns null, and each item is
 // released before the next one is fetched.
-while (restrictedEnum != null)
+while (appointment != null)
 {
-var start = (DateTime)restrictedEnum.GetType().InvokeMember("Start", BindingFlags.GetProperty, null, restrictedEnum, null);
-var end = (DateTime)restrictedEnum.GetType().InvokeMember("End", BindingFlags.GetProperty, null, restrictedEnum, null);
-var allDayEvent = (bool)restrictedEnum.GetType().InvokeMember("AllDayEvent", BindingFlags.GetProperty, null, restrictedEnum, null);
+var start = (DateTime)appointment.GetType().InvokeMember("Start", BindingFlags.GetProperty, null, appointment, null);
+var end = (DateTime)appointment.GetType().InvokeMember("End", BindingFlags.GetProperty, null, appointment, null);
+var allDayEvent = (bool)appointment.GetType().InvokeMember("AllDayEvent", BindingFlags.GetProperty, null, appointment, null);
 
 // Timed items are checked again against the period, and zero-length or inverted ones are dropped.
 // All-day items are kept when their unshifted start falls on or before the shifted start of from.
-if (!allDayEvent && start <= to && end >= from && start < end || allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= DayStartShiftAppSettingsExtensions.AsStartDate(from, dayStartShift))
+if (!allDayEvent && start <= to && end >= from && start < end || allDayEvent && DateTimeHelper.FromUnshiftedDateTime(start) <= from.AsStartDate(dayStartShift))
 {
-	var subject = restrictedEnum.GetType().InvokeMember("Subject", BindingFlags.GetProperty, null, restrictedEnum, null).ToString();
-	var body = (string)restrictedEnum.GetType().InvokeMember("Body", BindingFlags.GetProperty, null, restrictedEnum, null);
-	var location = (string)restrictedEnum.GetType().InvokeMember("Location", BindingFlags.GetProperty, null, restrictedEnum, null);
-	var entryId = (string)restrictedEnum.GetType().InvokeMember("EntryID", BindingFlags.GetProperty, null, restrictedEnum, null);
-	var organizer = (string)restrictedEnum.GetType().InvokeMember("Organizer", BindingFlags.GetProperty, null, restrictedEnum, null);
+	var subject = appointment.GetType().InvokeMember("Subject", BindingFlags.GetProperty, null, appointment, null).ToString();
+	var body = (string)appointment.GetType().InvokeMember("Body", BindingFlags.GetProperty, null, appointment, null);
+	var location = (string)appointment.GetType().InvokeMember("Location", BindingFlags.GetProperty, null, appointment, null);
+	var entryId = (string)appointment.GetType().InvokeMember("EntryID", BindingFlags.GetProperty, null, appointment, null);
+	var organizer = (string)appointment.GetType().InvokeMember("Organizer", BindingFlags.GetProperty, null, appointment, null);
 
 	var activity = getNewActivity();
 	activity.SourceId = entryId;
 	activity.DisplayName = subject + (!String.IsNullOrEmpty(location) ? " (" + location + ")" : "");
 
-	var outlookGroupInfo = restrictedEnum.GetType().InvokeMember("Categories", BindingFlags.GetProperty, null, restrictedEnum, null).ToString();
+	var appointmentCategories = appointment.GetType().InvokeMember("Categories", BindingFlags.GetProperty, null, appointment, null).ToString();
 	if (useCategories)
 	{
-		activity.Group = groups.GetGroup(outlookGroupInfo);
+		activity.Group = groups.GetGroup(appointmentCategories);
 	}
 	else
 	{
 		var groupName = subject;
-		if (!groupsByCategory.ContainsKey(groupName.ToLower()))
+		if (!groupsBySubject.ContainsKey(groupName.ToLower()))
 		{
 			var group = getNewGroup();
 			group.DisplayName = groupName;
 			group.DisplayKey = group.DisplayName;
 			group.Color = RandomColorGenerator.GetRandomColor(groupName);
 			group.SourceId = groupName;
-			groupsByCategory.Add(groupName.ToLower(), group);
+			groupsBySubject.Add(groupName.ToLower(), group);
 		}
-		activity.Group = groupsByCategory[groupName.ToLower()];
+		activity.Group = groupsBySubject[groupName.ToLower()];
 	}
 
 	// AdditionalData is empty only when both body and organizer are empty. The organizer follows the
@@ -200,20 +200,20 @@ if (!allDayEvent && start <= to && end >= from && start < end || allDayEvent && 
 	activities.Add(activity);
 }
 
-		Marshal.ReleaseComObject(restrictedEnum);
+		Marshal.ReleaseComObject(appointment);
 
-		restrictedEnum = restrictedEvents.GetType().InvokeMember("GetNext", BindingFlags.InvokeMethod, null, restrictedEvents, null);
+		appointment = restrictedEvents.GetType().InvokeMember("GetNext", BindingFlags.InvokeMethod, null, restrictedEvents, null);
 	
 }
 
 	Marshal.ReleaseComObject(restrictedEvents);
-	Marshal.ReleaseComObject(folder);
-	Marshal.ReleaseComObject(directoryFolder);
+	Marshal.ReleaseComObject(items);
+	Marshal.ReleaseComObject(calendarFolder);
 
 }
 
-Marshal.ReleaseComObject(categoryFolders);
-Marshal.ReleaseComObject(rootFolder);
+Marshal.ReleaseComObject(mapiNamespace);
+Marshal.ReleaseComObject(session);
 
 return activities.ToArray();
 
@@ -239,14 +239,14 @@ return activities.ToArray();
 
 				app = Activator.CreateInstance(comType);
 
-				var rootFolder = app.GetType().InvokeMember("Session", BindingFlags.GetProperty, null, app, Array.Empty<object>());
-				var folders = rootFolder.GetType().InvokeMember("Folders", BindingFlags.GetProperty, null, rootFolder, Array.Empty<object>());
+				var session = app.GetType().InvokeMember("Session", BindingFlags.GetProperty, null, app, Array.Empty<object>());
+				var folders = session.GetType().InvokeMember("Folders", BindingFlags.GetProperty, null, session, Array.Empty<object>());
 
 				var outlookCalendarFolders = new List<OutlookCalendarFolder>();
 				
 				AppendCalendarFolders(outlookCalendarFolders, "", folders, 0);
 
-				Marshal.ReleaseComObject(rootFolder);
+				Marshal.ReleaseComObject(session);
 				Marshal.ReleaseComObject(folders);
 
 				return outlookCalendarFolders;
